@@ -1,0 +1,10 @@
+namespace JalleRex
+{
+    /// <summary>
+    /// Exposes the generated resource IDs as Resource.Layout and Resource.Id.
+    /// </summary>
+    public class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+        public Resource() { }
+    }
+}
