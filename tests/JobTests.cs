@@ -54,8 +54,8 @@ public class JobTests : IClassFixture<Backend>
         Assert.EndsWith("btn_login Sign In\ntxt_msg Login and password are both required.", SignIn("asha", ""));
         var url = Api.BaseUrl;
         Api.BaseUrl = "http://127.0.0.1:1";
-        Assert.Contains("txt_msg Network error: ", SignIn("asha", "asha123"));
-        Api.BaseUrl = url;
+        try { Assert.Contains("txt_msg Network error: ", SignIn("asha", "asha123")); }
+        finally { Api.BaseUrl = url; }
     }
 
     [Fact]
