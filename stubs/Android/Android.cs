@@ -121,8 +121,10 @@ namespace Android.App
         public T FindViewById<T>(int id) where T : View
         {
             var name = Name(typeof(ResourceConstant.Id), id);
-            return (T)Root.All().FirstOrDefault(v => v.Id == name) ?? throw new InvalidOperationException("No view " + name);
+            return (T)Find(name) ?? throw new InvalidOperationException("No view " + name);
         }
+
+        public View Find(string id) => Root.All().FirstOrDefault(v => v.Id == id);
 
         public void StartActivity(Intent intent)
         {
@@ -169,7 +171,7 @@ namespace Android.App
         public static void Input(string line)
         {
             var space = line.IndexOf(' ');
-            var view = Activity.Open.Last().Root.All().FirstOrDefault(v => v.Id == (space < 0 ? line : line[..space]));
+            var view = Activity.Open.Last().Find(space < 0 ? line : line[..space]);
             if (view != null) Run(() => { if (space < 0) view.PerformClick(); else ((TextView)view).Text = line[(space + 1)..]; });
         }
 
