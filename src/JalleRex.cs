@@ -18,7 +18,7 @@ namespace JalleRex
     // One shared HTTP client + session token for the whole app.
     public static class Api
     {
-        public static string BaseUrl = Environment.GetEnvironmentVariable("JALLEREX_API_URL") ?? "https://wallet-api.example";
+        public static string BaseUrl = System.Environment.GetEnvironmentVariable("JALLEREX_API_URL") ?? "https://wallet-api.example";
         public static string Token;
         /// <summary>
         /// A single client is reused for every call; a request taking longer than 30 seconds throws
