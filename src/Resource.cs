@@ -3,7 +3,7 @@ namespace JalleRex
     /// <summary>
     /// Exposes the generated resource IDs as Resource.Layout and Resource.Id.
     /// </summary>
-    public class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant
+    public partial class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant
     {
         public Resource() { }
     }
