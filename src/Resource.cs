@@ -5,6 +5,5 @@ namespace JalleRex
     /// </summary>
     public partial class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant
     {
-        public Resource() { }
     }
 }
